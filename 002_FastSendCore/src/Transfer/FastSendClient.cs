@@ -174,7 +174,7 @@ public sealed class FastSendClient
             if (!info.Exists)
                 throw new FileNotFoundException($"ERR_FILE_UNAVAILABLE: {item.FullPath}");
             // Every file is hashed in full before anything is sent, so large selections delay the
-            // Connecting report. A missing file throws before any row or request.
+            // Preparing (connecting) report. A missing file throws before any row or request.
             var sha = await DeviceIdentityService.ComputeFileSha256Async(item.FullPath, ct);
             // File IDs are new on every call, including resumes.
             var id = Guid.NewGuid().ToString();
@@ -192,7 +192,7 @@ public sealed class FastSendClient
             totalBytes += info.Length;
         }
 
-        progress.Report(new TransferProgressReport { TransferId = transferId, State = TransferState.Connecting, TotalFiles = descriptors.Count, TotalBytes = totalBytes });
+        progress.Report(new TransferProgressReport { TransferId = transferId, State = TransferState.Preparing, TotalFiles = descriptors.Count, TotalBytes = totalBytes });
 
         string sessionToken;
         // Resume skips prepare only when both the ID and the token are given. A resume ID without
@@ -266,7 +266,7 @@ public sealed class FastSendClient
 
         if (prepare.Status == "awaiting")
         {
-            progress.Report(new TransferProgressReport { TransferId = transferId, State = TransferState.AwaitingAcceptance, TotalFiles = descriptors.Count, TotalBytes = totalBytes });
+            progress.Report(new TransferProgressReport { TransferId = transferId, State = TransferState.WaitingForApproval, TotalFiles = descriptors.Count, TotalBytes = totalBytes });
             try
             {
                 sessionToken = await WaitForAcceptanceAsync(client, $"https://{target.IpAddress}:{target.Port}", transferId, prepare.PollIntervalMs, ct);
