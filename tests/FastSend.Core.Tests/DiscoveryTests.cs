@@ -44,7 +44,6 @@ public class DiscoveryTests
         discoveryB.UpdateConfiguration("B renamed", b.Port, enabled: true);
         await renamed;
         await discoveryA.RefreshNowAsync();
-        await Task.Delay(500);
         lock (lists)
         {
             Assert.DoesNotContain(lists.SelectMany(l => l), d => d.DeviceId == c.Identity.DeviceId);

@@ -18,6 +18,7 @@ public sealed class UdpDiscoveryService : IDisposable
     private static readonly IPAddress MulticastGroup = IPAddress.Parse("239.255.53.17");
     private static readonly TimeSpan AnnounceInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan DeviceTimeout = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan ReplyWait = TimeSpan.FromSeconds(1);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly DeviceIdentityService _identity;
@@ -87,11 +88,14 @@ public sealed class UdpDiscoveryService : IDisposable
         Announce(wantsReply: true);
     }
 
-    /// <summary>Announces at once and asks every device that hears it to answer.</summary>
-    public Task RefreshNowAsync()
+    /// <summary>
+    /// Announces at once and asks every device that hears it to answer, then gives the answers a
+    /// moment to arrive, so the caller can count the list when this completes.
+    /// </summary>
+    public async Task RefreshNowAsync()
     {
         Announce(wantsReply: true);
-        return Task.CompletedTask;
+        await Task.Delay(ReplyWait);
     }
 
     /// <summary>The IPv4 addresses of this machine's interfaces that are up, loopback left out.</summary>
