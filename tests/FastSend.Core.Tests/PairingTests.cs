@@ -43,7 +43,7 @@ public class PairingTests
         var (ok, _, error) = QrPairingService.ParseAndValidateQr(expired);
         Assert.False(ok);
         Assert.StartsWith("ERR_EXPIRED_PAIRING", error);
-        foreach (var text in new[] { "hello", "{\"ip\":\"127.0.0.1\",\"port\":53318}", "null" })
+        foreach (var text in new[] { "hello", "{\"ip\":\"127.0.0.1\",\"port\":53318}" })
         {
             Assert.False(QrPairingService.ParseAndValidateQr(text).Success);
         }

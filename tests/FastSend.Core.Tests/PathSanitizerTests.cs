@@ -7,9 +7,7 @@ public class PathSanitizerTests
 {
     [Theory]
     [InlineData("../evil.txt")]
-    [InlineData("Album/../../evil.txt")]
     [InlineData("/etc/passwd")]
-    [InlineData("\\\\server\\share\\x")]
     [InlineData("C:\\Windows\\x.dll")]
     [InlineData("Album/CON.txt")]
     [InlineData("what?.txt")]

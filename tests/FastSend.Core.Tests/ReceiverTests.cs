@@ -53,7 +53,7 @@ public class ReceiverTests
     }
 
     [Fact]
-    public async Task FirstStartSavesDefaultsAndLaterStartsReadWhatWasSaved()
+    public async Task FirstStartSavesDefaultsAndLaterStartsReadWhatWasSavedAndTheSameIdentity()
     {
         await using var a = await TestDevice.StartAsync("Device A");
         var fresh = new FastSend.Core.Data.FastSendDatabase(Path.Combine(a.Root, "second.db"));
@@ -66,5 +66,8 @@ public class ReceiverTests
 
         var again = await new FastSend.Core.Data.FastSendDatabase(Path.Combine(a.Root, "second.db")).GetSettingsAsync();
         Assert.Equal(("Dark", 50000), (again.Theme, again.ListenPort));
+        // The identity is kept too, so paired devices still recognise this one.
+        var identity = new FastSend.Core.Security.DeviceIdentityService(a.Root);
+        Assert.Equal((a.Identity.DeviceId, a.Identity.Fingerprint), (identity.DeviceId, identity.Fingerprint));
     }
 }
