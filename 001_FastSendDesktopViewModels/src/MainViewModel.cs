@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject
     public string AppVersion { get; } =
         typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
-    public string ReceiverStatusText => IsServerRunning ? $"Receiving on port {ListenPort}" : "Receiving paused";
+    public string ReceiverStatusText => IsServerRunning ? $"Receiving on port {_server.ActivePort}" : "Receiving paused";
     public string ReceiverToggleText => IsServerRunning ? "Pause receiving" : "Start receiving";
 
     // ── Send page ──────────────────────────────────────────────
@@ -444,6 +444,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task AcceptAndTrustIncomingAsync()
     {
+        var shown = _currentApprovalRequest;
         if (_currentApprovalRequest is not null)
         {
             // Captured before the await, because _currentApprovalRequest can change while the
@@ -462,8 +463,9 @@ public partial class MainViewModel : ObservableObject
             });
             await LoadTrustedDevicesAsync();
         }
-        // Resolves whichever request is current when the save finishes.
-        ResolveCurrentApproval(true);
+        // Resolves only the request the person saw; if it was cancelled during the save, the
+        // request now shown waits for its own answer.
+        if (_currentApprovalRequest == shown) ResolveCurrentApproval(true);
     }
 
     [RelayCommand]
@@ -612,6 +614,11 @@ public partial class MainViewModel : ObservableObject
         else
         {
             await StartReceiverAsync();
+            // A port saved while a file was being received applies now, so discovery (with the
+            // saved settings) and the pairing code follow it.
+            var saved = await _db.GetSettingsAsync();
+            _discovery.UpdateConfiguration(saved.DeviceName, saved.ListenPort, saved.DiscoveryEnabled);
+            await GenerateQrCodeInternalAsync();
         }
     }
 
@@ -665,6 +672,7 @@ public partial class MainViewModel : ObservableObject
         var existing = PendingSendFiles.Select(f => f.FullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var added = 0;
         var skipped = 0;
+        string? readError = null;
 
         void AddFile(string fullPath, string relative)
         {
@@ -717,14 +725,15 @@ public partial class MainViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                StatusBarText = $"Couldn't read {path}: {ex.Message}";
+                readError = $"Couldn't read {path}: {ex.Message}";
             }
         }
 
-        // This final summary replaces any per-path error message set in the loop.
+        // The last per-path error, if any, follows the summary.
         StatusBarText = skipped > 0
             ? $"Added {added} file(s); skipped {skipped} already queued or unreadable"
             : $"Added {added} file(s) — {QueueSummary}";
+        if (readError is not null) StatusBarText += $" — {readError}";
     }
 
     [RelayCommand]
@@ -929,7 +938,7 @@ public partial class MainViewModel : ObservableObject
             // Uses the first local address, or loopback when there is no network, so the code can
             // still be generated.
             var host = UdpDiscoveryService.GetLocalIpAddresses().FirstOrDefault() ?? "127.0.0.1";
-            var (payload, json, pngData) = await _qrService.GenerateQrPairingAsync(host, ListenPort, DeviceName);
+            var (payload, json, pngData) = await _qrService.GenerateQrPairingAsync(host, IsServerRunning ? _server.ActivePort : ListenPort, DeviceName);
             QrPayloadText = json;
             QrExpiryText = $"Expires at {DateTimeOffset.FromUnixTimeMilliseconds(payload.ExpiresAt).LocalDateTime:t}";
 
@@ -1288,12 +1297,13 @@ public partial class MainViewModel : ObservableObject
                 // The listener stays bound to the old port, so it is stopped before starting again
                 // on the new one.
                 await _server.StopAsync();
+                IsServerRunning = false;
                 await StartReceiverAsync();
             }
         }
-        // Uses the values just saved, so discovery advertises the same name and port the receiver
-        // uses.
-        _discovery.UpdateConfiguration(settings.DeviceName, settings.ListenPort, settings.DiscoveryEnabled);
+        // Uses the values just saved, but the port the receiver really listens on: a deferred port
+        // is advertised once receiving restarts on it.
+        _discovery.UpdateConfiguration(settings.DeviceName, IsServerRunning ? _server.ActivePort : settings.ListenPort, settings.DiscoveryEnabled);
         // The QR code embeds the port and device name, so a change here needs a fresh image.
         await GenerateQrCodeInternalAsync();
 

@@ -60,20 +60,28 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task SecondFileWithTheSameNameIsRenamedNotOverwritten()
+    public async Task AutoAcceptedFileWithATakenNameIsRenamedAndReplaceOverwrites()
     {
         await using var sender = await TestDevice.StartAsync("Sender");
         await using var receiver = await TestDevice.StartAsync("Receiver", autoAcceptTrusted: true);
         await receiver.TrustAsync(sender);
         WriteFile(receiver.DownloadDirectory, "note.txt", "old"u8.ToArray());
         var path = WriteFile(sender.Root, "note.txt", "new"u8.ToArray());
+        List<SendItemInput> items = [new SendItemInput { FullPath = path, RelativePath = "note.txt", FileSize = 3 }];
 
-        await sender.Client.SendFilesAsync(receiver.AsTarget(), sender.Name,
-            [new SendItemInput { FullPath = path, RelativePath = "note.txt", FileSize = 3 }],
-            new Recorder(), () => false, CancellationToken.None);
+        await sender.Client.SendFilesAsync(receiver.AsTarget(), sender.Name, items, new Recorder(), () => false, CancellationToken.None);
 
         Assert.Equal("old", File.ReadAllText(Path.Combine(receiver.DownloadDirectory, "note.txt")));
         Assert.Equal("new", File.ReadAllText(Path.Combine(receiver.DownloadDirectory, "note (1).txt")));
+
+        // A person who accepts with Replace gets the file under its own name.
+        await receiver.Db.RevokeTrustAsync(sender.Identity.Fingerprint);
+        receiver.Server.TransferApprovalRequested += req => req.Decision.TrySetResult((true, CollisionPolicy.Replace));
+        File.WriteAllText(path, "newer");
+        items[0].FileSize = 5;
+        await sender.Client.SendFilesAsync(receiver.AsTarget(), sender.Name, items, new Recorder(), () => false, CancellationToken.None);
+        Assert.Equal("newer", File.ReadAllText(Path.Combine(receiver.DownloadDirectory, "note.txt")));
+        Assert.Equal(2, Directory.GetFiles(receiver.DownloadDirectory).Length);
     }
 
     [Fact]
@@ -91,6 +99,14 @@ public class TransferTests
         Assert.StartsWith("ERR_TRANSFER_REJECTED", ex.Message);
         Assert.Equal(TransferState.Rejected, Assert.Single(await sender.Db.GetTransferHistoryAsync()).Status);
         Assert.False(File.Exists(Path.Combine(receiver.DownloadDirectory, "a.txt")));
+
+        // A receiver that can't be reached leaves a failed row, not one still waiting.
+        await receiver.Server.StopAsync();
+        await Assert.ThrowsAsync<HttpRequestException>(() => sender.Client.SendFilesAsync(
+            receiver.AsTarget(), sender.Name, [new SendItemInput { FullPath = path, RelativePath = "a.txt", FileSize = 3 }],
+            new Recorder(), () => false, CancellationToken.None));
+        Assert.Equal([TransferState.Failed, TransferState.Rejected],
+            (await sender.Db.GetTransferHistoryAsync()).Select(r => r.Status).Order());
     }
 
     [Fact]
@@ -111,35 +127,58 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task ChunkWhoseHashDoesNotMatchIsRefused()
+    public async Task ReceiverTrustsTheCertificateNotTheClaimRefusesABadChunkAndResumesFromVerifiedChunks()
     {
         await using var sender = await TestDevice.StartAsync("Sender");
         await using var receiver = await TestDevice.StartAsync("Receiver", autoAcceptTrusted: true);
         await receiver.TrustAsync(sender);
-        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
         var baseUrl = $"https://127.0.0.1:{receiver.Port}/api/v1/transfer";
-        var data = "payload"u8.ToArray();
-        var prepare = await http.PostAsJsonAsync($"{baseUrl}/prepare", new TransferPrepareRequest
+        var data = new byte[1048576 + 7];
+        Random.Shared.NextBytes(data);
+        var request = new TransferPrepareRequest
         {
             Protocol = "FSP/1.0",
             TransferId = Guid.NewGuid().ToString(),
             SenderDeviceId = sender.Identity.DeviceId,
             SenderName = sender.Name,
             SenderFingerprint = sender.Identity.Fingerprint,
-            Files = [new TransferFileDescriptor { FileId = "f1", FileName = "p.bin", RelativePath = "p.bin", FileSize = data.Length, Sha256 = DeviceIdentityService.ComputeBytesSha256(data), ChunkSize = 1048576 }]
+            Files = [new TransferFileDescriptor { FileId = "f0", FileName = "p.bin", RelativePath = "p.bin", FileSize = data.Length, Sha256 = DeviceIdentityService.ComputeBytesSha256(data), ChunkSize = 1048576 }]
+        };
+        // Claiming the trusted fingerprint without its certificate is no reason to accept.
+        using var impostor = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var claimed = await impostor.PostAsJsonAsync($"{baseUrl}/prepare", request);
+        Assert.Equal("rejected", (await claimed.Content.ReadFromJsonAsync<TransferPrepareResponse>())!.Status);
+
+        using var http = new HttpClient(new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true, LocalCertificateSelectionCallback = (_, _, _, _, _) => sender.Identity.Certificate }
         });
+        (request.TransferId, request.Files[0].FileId) = (Guid.NewGuid().ToString(), "f1");
+        var prepare = await http.PostAsJsonAsync($"{baseUrl}/prepare", request);
         var accepted = (await prepare.Content.ReadFromJsonAsync<TransferPrepareResponse>())!;
         Assert.Equal("accepted", accepted.Status);
 
-        using var put = new HttpRequestMessage(HttpMethod.Put, $"{baseUrl}/{accepted.TransferId}/files/f1/chunks/0") { Content = new ByteArrayContent(data) };
-        put.Headers.Add("X-FastSend-Token", accepted.SessionToken);
-        put.Headers.Add("X-Chunk-Offset", "0");
-        put.Headers.Add("X-Chunk-Size", data.Length.ToString());
-        put.Headers.Add("X-Chunk-SHA256", DeviceIdentityService.ComputeBytesSha256("tampered"u8));
-        var response = await http.SendAsync(put);
-
+        async Task<HttpResponseMessage> PutFirstChunkAsync(string sha256)
+        {
+            using var put = new HttpRequestMessage(HttpMethod.Put, $"{baseUrl}/{accepted.TransferId}/files/f1/chunks/0") { Content = new ByteArrayContent(data, 0, 1048576) };
+            put.Headers.Add("X-FastSend-Token", accepted.SessionToken);
+            put.Headers.Add("X-Chunk-Offset", "0");
+            put.Headers.Add("X-Chunk-Size", "1048576");
+            put.Headers.Add("X-Chunk-SHA256", sha256);
+            return await http.SendAsync(put);
+        }
+        var response = await PutFirstChunkAsync(DeviceIdentityService.ComputeBytesSha256("tampered"u8));
         Assert.Equal(422, (int)response.StatusCode);
         Assert.Equal("ERR_CHECKSUM_MISMATCH", (await response.Content.ReadFromJsonAsync<ErrorResponse>())!.Error.Code);
+
+        // After the first chunk, the sender resumes the same transfer and sends only the rest.
+        Assert.True((await PutFirstChunkAsync(DeviceIdentityService.ComputeBytesSha256(data.AsSpan(0, 1048576)))).IsSuccessStatusCode);
+        var progress = new Recorder();
+        await sender.Client.SendFilesAsync(receiver.AsTarget(), sender.Name,
+            [new SendItemInput { FullPath = WriteFile(sender.Root, "p.bin", data), RelativePath = "p.bin", FileSize = data.Length }],
+            progress, () => false, CancellationToken.None, accepted.TransferId, accepted.SessionToken);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(receiver.DownloadDirectory, "p.bin")));
+        Assert.Single(progress.Reports, r => r.State == TransferState.Transferring);
     }
 
     [Fact]

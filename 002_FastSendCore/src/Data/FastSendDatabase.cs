@@ -25,7 +25,7 @@ public sealed class FastSendDatabase
                 "fastsend.db");
 
         // SQLite creates the database file but not missing folders.
-        Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbPath))!);
 
         // ReadWriteCreate creates the file on first open.
         var builder = new SqliteConnectionStringBuilder

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.Logging;
 using FastSend.Core.Data;
 using FastSend.Core.Models;
@@ -63,6 +64,9 @@ namespace FastSend.Core.Networking
                         listenOptions.UseHttps(_identity.Certificate, httpsOptions =>
                         {
                             httpsOptions.SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13;
+                            // Senders present their self-signed identity certificate; prepare matches it to the fingerprint they report.
+                            httpsOptions.ClientCertificateMode = ClientCertificateMode.AllowCertificate;
+                            httpsOptions.AllowAnyClientCertificate();
                         });
                     });
                 });
@@ -70,8 +74,9 @@ namespace FastSend.Core.Networking
                 var app = builder.Build();
                 MapEndpoints(app);
                 
-                await app.StartAsync();
+                // Kept before starting, so a failed start is still disposed by StopAsync.
                 _app = app;
+                await app.StartAsync();
                 
                 ActivePort = port;
                 IsRunning = true;
@@ -232,7 +237,10 @@ namespace FastSend.Core.Networking
                 }
 
                 // Register session
-                bool isTrusted = _db.IsFingerprintTrusted(req.SenderFingerprint);
+                // Trusted only when this TLS connection's client certificate is the one the sender claims.
+                bool isTrusted = ctx.Connection.ClientCertificate is { } clientCertificate
+                    && DeviceIdentityService.ValidatePeerCertificate(clientCertificate, req.SenderFingerprint)
+                    && _db.IsFingerprintTrusted(req.SenderFingerprint);
                 var sessionToken = DeviceIdentityService.GenerateSecureToken(32);
                 
                 var session = new IncomingTransferSession
@@ -518,6 +526,16 @@ namespace FastSend.Core.Networking
                     return ErrorResult(StatusCodes.Status401Unauthorized, "ERR_AUTH_FAILED", "Unauthorized", "Invalid session token.", "Re-authenticate.", false);
                 }
 
+                if (session.Status == "completed")
+                {
+                    return Results.Ok(new CompleteTransferResponse { TransferId = transferId, Status = "completed", Verified = true });
+                }
+
+                if (session.Status is "cancelled" or "rejected" or "failed")
+                {
+                    return ErrorResult(StatusCodes.Status409Conflict, "ERR_TRANSFER_INTERRUPTED", "Transfer Closed", $"Transfer is {session.Status}.", "Start a new transfer.", false);
+                }
+
                 await _db.UpdateTransferStatusAsync(transferId, TransferState.Verifying, session.TransferredBytes);
                 
                 TransferProgressChanged?.Invoke(new IncomingTransferProgressEventArgs
@@ -557,7 +575,13 @@ namespace FastSend.Core.Networking
                         return ErrorResult(StatusCodes.Status422UnprocessableEntity, "ERR_CHECKSUM_MISMATCH", "Verification Failed", $"SHA-256 mismatch for {desc.FileName}.", "Retry transfer.", true);
                     }
 
-                    // Rename tmp to final path based on collision policy
+                    // Rename tmp to final path based on collision policy. Prepare resolved the
+                    // target before the policy was known, so Replace takes the file's own name.
+                    if (session.Policy == CollisionPolicy.Replace)
+                    {
+                        finalPath = PathSanitizer.ResolveSafeDestination(session.DestinationRoot, desc.RelativePath, CollisionPolicy.Replace);
+                    }
+
                     if (File.Exists(finalPath) && session.Policy == CollisionPolicy.Replace)
                     {
                         File.Delete(finalPath);

@@ -34,6 +34,8 @@ public sealed class FastSendClient
             SslOptions = new SslClientAuthenticationOptions
             {
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
+                // The identity certificate proves to the receiver which device is sending.
+                LocalCertificateSelectionCallback = (_, _, _, _, _) => _identity.Certificate,
                 RemoteCertificateValidationCallback = (_, cert, _, _) =>
                 {
                     if (cert is null) return false;
@@ -176,7 +178,7 @@ public sealed class FastSendClient
             // Every file is hashed in full before anything is sent, so large selections delay the
             // Preparing (connecting) report. A missing file throws before any row or request.
             var sha = await DeviceIdentityService.ComputeFileSha256Async(item.FullPath, ct);
-            // File IDs are new on every call, including resumes.
+            // File IDs are new on every call; a resume swaps in the receiver's IDs below.
             var id = Guid.NewGuid().ToString();
             descriptors.Add(new TransferFileDescriptor
             {
@@ -212,7 +214,7 @@ public sealed class FastSendClient
             SenderName = localDeviceName,
             SenderPlatform = "windows",
             SenderFingerprint = _identity.Fingerprint,
-            TransferType = items.Any(i => i.RelativePath.Contains('/')) ? "folder" : "files",
+            TransferType = descriptors.Any(d => d.RelativePath.Contains('/')) ? "folder" : "files",
             TotalFiles = descriptors.Count,
             TotalBytes = totalBytes,
             Files = descriptors
@@ -249,10 +251,24 @@ public sealed class FastSendClient
             ChunkSize = d.ChunkSize
         }));
 
-        var prepareResponse = await client.PostAsJsonAsync($"https://{target.IpAddress}:{target.Port}/api/v1/transfer/prepare", prepareRequest, ct);
-        if (!prepareResponse.IsSuccessStatusCode) throw await ToErrorAsync(prepareResponse, "ERR_TRANSFER_FAILED", ct);
-        var prepare = await prepareResponse.Content.ReadFromJsonAsync<TransferPrepareResponse>(ct)
-            ?? throw new InvalidOperationException("Invalid prepare response.");
+        TransferPrepareResponse prepare;
+        try
+        {
+            var prepareResponse = await client.PostAsJsonAsync($"https://{target.IpAddress}:{target.Port}/api/v1/transfer/prepare", prepareRequest, ct);
+            if (!prepareResponse.IsSuccessStatusCode) throw await ToErrorAsync(prepareResponse, "ERR_TRANSFER_FAILED", ct);
+            prepare = await prepareResponse.Content.ReadFromJsonAsync<TransferPrepareResponse>(ct)
+                ?? throw new InvalidOperationException("Invalid prepare response.");
+        }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
+            await _db.UpdateTransferStatusAsync(transferId, TransferState.Failed, 0, "ERR_TRANSFER_FAILED");
+            throw;
+        }
+        catch (OperationCanceledException)
+        {
+            await _db.UpdateTransferStatusAsync(transferId, TransferState.Cancelled, 0, "ERR_TRANSFER_INTERRUPTED");
+            throw;
+        }
 
         if (prepare.Status == "rejected")
         {
@@ -281,6 +297,11 @@ public sealed class FastSendClient
                 await _db.UpdateTransferStatusAsync(transferId, TransferState.Failed, 0, "ERR_TIMEOUT");
                 throw;
             }
+            catch (HttpRequestException)
+            {
+                await _db.UpdateTransferStatusAsync(transferId, TransferState.Failed, 0, "ERR_TRANSFER_FAILED");
+                throw;
+            }
             catch (OperationCanceledException)
             {
                 await _db.UpdateTransferStatusAsync(transferId, TransferState.Cancelled, 0, "ERR_TRANSFER_INTERRUPTED");
@@ -305,14 +326,17 @@ public sealed class FastSendClient
                 if (resumeInfo != null)
                     foreach (var f in resumeInfo.Files)
                     {
-                        // A file can match by receiver file ID or by content hash. When matched,
-                        // its size and hash must be unchanged since the pause, otherwise the
-                        // resume is refused.
-                        var match = descriptors.FirstOrDefault(d => d.FileId == f.FileId || d.Sha256 == f.Sha256);
+                        // A file can match by receiver file ID or by content hash (one not yet
+                        // matched). When matched, its size and hash must be unchanged since the
+                        // pause, otherwise the resume is refused. It then takes the receiver's ID.
+                        var match = descriptors.FirstOrDefault(d => d.FileId == f.FileId)
+                            ?? descriptors.FirstOrDefault(d => d.Sha256 == f.Sha256 && resumeInfo.Files.All(r => r.FileId != d.FileId));
                         if (match != null)
                         {
                             if (match.FileSize != f.FileSize || match.Sha256 != f.Sha256)
                                 throw new InvalidOperationException("ERR_SOURCE_CHANGED: Source file changed since pause.");
+                            fileMap[f.FileId] = fileMap[match.FileId];
+                            match.FileId = f.FileId;
                         }
 
                         // Keyed by the receiver's file ID. Entries are stored even when no local
@@ -422,7 +446,8 @@ public sealed class FastSendClient
             await _db.UpdateTransferStatusAsync(transferId, TransferState.Completed, totalBytes);
             progress.Report(new TransferProgressReport { TransferId = transferId, State = TransferState.Completed, CompletedFiles = completedFiles, TotalFiles = descriptors.Count, TransferredBytes = totalBytes, TotalBytes = totalBytes });
         }
-        catch (OperationCanceledException)
+        // A request timeout is not a cancel: it falls to the failure below.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             try
             {
