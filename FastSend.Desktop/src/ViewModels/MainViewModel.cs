@@ -17,8 +17,8 @@ using FastSend.Core.Pairing;
 using FastSend.Core.Security;
 using FastSend.Core.Transfer;
 using FastSend.Desktop.Services;
-using SharpImage = System.Windows.Media.Imaging;
-using Form = System.Windows.Forms;
+using System.Windows.Media.Imaging;
+using Forms = System.Windows.Forms;
 
 namespace FastSend.Desktop.ViewModels;
 
@@ -103,7 +103,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool hasIncomingRequest;
     [ObservableProperty] private bool incomingSenderTrusted;
     [ObservableProperty] private bool isQrModalOpen;
-    [ObservableProperty] private SharpImage.BitmapImage? qrCodeImage;
+    [ObservableProperty] private BitmapImage? qrCodeImage;
     [ObservableProperty] private bool isConnecting;
     [ObservableProperty] private bool isSendingText;
 
@@ -133,7 +133,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string manualIp = string.Empty;
     [ObservableProperty]
-    private string manualPort = 53318.ToString();
+    private string manualPort = "53318";
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SendTextMessageCommand))]
     private string textToSend = string.Empty;
@@ -173,7 +173,7 @@ public partial class MainViewModel : ObservableObject
 
     public IReadOnlyList<string> ThemeOptions { get; } =
         new[] { ThemeManager.System, ThemeManager.Light, ThemeManager.Dark };
-    [ObservableProperty] private string listenPortText = 53318.ToString();
+    [ObservableProperty] private string listenPortText = "53318";
     [ObservableProperty] private string settingsError = string.Empty;
 
     public MainViewModel(
@@ -219,7 +219,7 @@ public partial class MainViewModel : ObservableObject
     {
         // No Application or dispatcher (for example during shutdown) means the action is dropped
         // silently. BeginInvoke queues the action without waiting for it.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is null) return;
         if (dispatcher.CheckAccess()) action();
         else dispatcher.BeginInvoke(action);
@@ -254,11 +254,11 @@ public partial class MainViewModel : ObservableObject
         ThemeManager.Apply(IsDarkTheme);
 
         // Keep following the OS when the user picked "System" and Windows flips its theme.
-        Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, args) =>
+        SystemEvents.UserPreferenceChanged += (_, args) =>
         {
             // Only General changes are handled; the app-mode colour switch arrives in that
             // category, and OnUi marshals the handler whichever thread raised it.
-            if (args.Category != Microsoft.Win32.UserPreferenceCategory.General) return;
+            if (args.Category != UserPreferenceCategory.General) return;
             OnUi(() =>
             {
                 if (ThemePreference != ThemeManager.System) return;
@@ -297,7 +297,7 @@ public partial class MainViewModel : ObservableObject
     private void Notify(string title, string message)
     {
         if (NotificationsEnabled)
-            _tray.ShowNotification(title, message, Form.ToolTipIcon.Info);
+            _tray.ShowNotification(title, message, Forms.ToolTipIcon.Info);
     }
 
     private void MergeDiscoveredDevices(IReadOnlyList<DiscoveredDevice> devices)
@@ -473,7 +473,7 @@ public partial class MainViewModel : ObservableObject
 
     private void OnTextReceived(IncomingTextReceivedEventArgs args)
     {
-        var (isUrl, domain, _) = FastSend.Core.Security.PathSanitizer.ValidateUrl(args.Text);
+        var (isUrl, domain, _) = PathSanitizer.ValidateUrl(args.Text);
         ReceivedTexts.Insert(0, new ReceivedTextItem
         {
             SenderName = args.SenderName,
@@ -868,7 +868,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (SelectedTargetDevice is null || string.IsNullOrWhiteSpace(TextToSend)) return;
 
-        var target = SelectedTargetDevice!;
+        var target = SelectedTargetDevice;
         IsSendingText = true;
         // IsSendingText has no NotifyCanExecuteChangedFor, so the command is refreshed by hand
         // both here and in finally.
@@ -902,7 +902,7 @@ public partial class MainViewModel : ObservableObject
         if (item is null) return;
         try
         {
-            System.Windows.Clipboard.SetText(item.Text);
+            Clipboard.SetText(item.Text);
             StatusBarText = "Copied to clipboard";
         }
         catch (Exception ex)
@@ -942,13 +942,13 @@ public partial class MainViewModel : ObservableObject
             QrPayloadText = json;
             QrExpiryText = $"Expires at {DateTimeOffset.FromUnixTimeMilliseconds(payload.ExpiresAt).LocalDateTime:t}";
 
-            var img = new SharpImage.BitmapImage();
+            var img = new BitmapImage();
             using (var ms = new MemoryStream(pngData))
             {
                 img.BeginInit();
                 // OnLoad decodes the whole image during EndInit, which is needed because the
                 // stream is disposed right after.
-                img.CacheOption = SharpImage.BitmapCacheOption.OnLoad;
+                img.CacheOption = BitmapCacheOption.OnLoad;
                 img.StreamSource = ms;
                 img.EndInit();
                 // Frozen so the image can be used from any thread and is read-only.
@@ -971,7 +971,7 @@ public partial class MainViewModel : ObservableObject
         if (string.IsNullOrEmpty(QrPayloadText)) return;
         try
         {
-            System.Windows.Clipboard.SetText(QrPayloadText);
+            Clipboard.SetText(QrPayloadText);
             StatusBarText = "Pairing code copied — paste it into FastSend on the other device";
         }
         catch (Exception ex)
@@ -1084,10 +1084,10 @@ public partial class MainViewModel : ObservableObject
         var items = files.Where(f => !string.IsNullOrEmpty(f.LocalPath) && File.Exists(f.LocalPath))
             .Select(f => new SendItemInput
             {
-                FullPath = f.LocalPath!,
+                FullPath = f.LocalPath,
                 RelativePath = f.RelativePath,
                 MimeType = f.MimeType,
-                FileSize = new FileInfo(f.LocalPath!).Length,
+                FileSize = new FileInfo(f.LocalPath).Length,
             })
             .ToList();
 
@@ -1340,16 +1340,16 @@ public partial class MainViewModel : ObservableObject
             $"{CheckResult(ips.Count > 0)}  Network interfaces : {(ips.Count > 0 ? string.Join(", ", ips) : "None — connect to Wi-Fi, a hotspot, or Ethernet")}\n" +
             $"{CheckResult(IsServerRunning)}  Receiver           : {(IsServerRunning ? $"Running on TCP {ListenPort}" : "Stopped — turn on receiving")}\n" +
             $"{CheckResult(tcpOk)}  Local port check   : {(tcpOk ? "Port accepts connections" : "Port not reachable on this PC")}\n" +
-            $"{CheckResult(DiscoveryEnabled)}  Discovery          : {(DiscoveryEnabled ? $"Enabled on UDP {53317}" : "Disabled in Settings")}\n" +
+            $"{CheckResult(DiscoveryEnabled)}  Discovery          : {(DiscoveryEnabled ? "Enabled on UDP 53317" : "Disabled in Settings")}\n" +
             $"      Nearby devices     : {NearbyDevices.Count}\n" +
             $"      Last server error  : {_server.LastError ?? "None"}\n\n" +
             $"Device ID    {_identity.DeviceId}\n" +
             $"Fingerprint  {FormatFullFingerprint(_identity.Fingerprint)}\n" +
-            $"Protocol     {"FSP/1.0"}\n\n" +
+            "Protocol     FSP/1.0\n\n" +
             "If other devices can't see this PC:\n" +
             "  • Put both devices on the same Wi-Fi, hotspot, or Ethernet network.\n" +
             "  • Allow FastSend through Windows Defender Firewall on Private networks\n" +
-            $"    (TCP {ListenPort} and UDP {53317}).\n" +
+            $"    (TCP {ListenPort} and UDP 53317).\n" +
             "  • Set the network profile to Private (public networks block discovery).\n" +
             "  • If your router blocks multicast, connect by IP address or QR code instead.";
     }
@@ -1359,7 +1359,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            System.Windows.Clipboard.SetText(DiagnosticsReport);
+            Clipboard.SetText(DiagnosticsReport);
             StatusBarText = "Diagnostics copied to clipboard";
         }
         catch (Exception ex)
@@ -1373,11 +1373,11 @@ public partial class MainViewModel : ObservableObject
     {
         if (item is null || !item.IsValidUrl) return;
 
-        var confirm = System.Windows.MessageBox.Show(
+        var confirm = MessageBox.Show(
             $"Open this link in your browser?\n\n{item.Text}\n\nDomain: {item.UrlDomain}",
-            "Open link", System.Windows.MessageBoxButton.YesNo,
-            System.Windows.MessageBoxImage.Question);
-        if (confirm != System.Windows.MessageBoxResult.Yes) return;
+            "Open link", MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
+        if (confirm != MessageBoxResult.Yes) return;
 
         try
         {
