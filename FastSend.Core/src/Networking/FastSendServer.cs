@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -63,7 +64,7 @@ namespace FastSend.Core.Networking
                     {
                         listenOptions.UseHttps(_identity.Certificate, httpsOptions =>
                         {
-                            httpsOptions.SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13;
+                            httpsOptions.SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
                             // Senders present their self-signed identity certificate; prepare matches it to the fingerprint they report.
                             httpsOptions.ClientCertificateMode = ClientCertificateMode.AllowCertificate;
                             httpsOptions.AllowAnyClientCertificate();
@@ -440,8 +441,8 @@ namespace FastSend.Core.Networking
                     return ErrorResult(StatusCodes.Status400BadRequest, "ERR_TRANSFER_INTERRUPTED", "Incomplete Chunk", "Received fewer bytes than declared.", "Retry chunk.", true);
                 }
 
-                string servedSha256 = DeviceIdentityService.ComputeBytesSha256(chunkData);
-                if (!string.IsNullOrEmpty(expectedSha256) && !string.Equals(servedSha256, expectedSha256, StringComparison.OrdinalIgnoreCase))
+                string receivedSha256 = DeviceIdentityService.ComputeBytesSha256(chunkData);
+                if (!string.IsNullOrEmpty(expectedSha256) && !string.Equals(receivedSha256, expectedSha256, StringComparison.OrdinalIgnoreCase))
                 {
                     return ErrorResult(StatusCodes.Status422UnprocessableEntity, "ERR_CHECKSUM_MISMATCH", "Chunk Checksum Mismatch", "Chunk SHA-256 verification failed.", "Retry chunk.", true);
                 }
